@@ -3,9 +3,9 @@ using System.IO;
 
 namespace LantaRex
 {
-    public static class Config
+    public static partial class Config
     {
-        public const string BaseUrl = "https://launcher-host.example/launcher";
+        public static string BaseUrl => Environment.GetEnvironmentVariable("LANTAREX_BASE_URL") ?? "https://launcher-host.example/launcher";
 
         public static string VersionUrl => BaseUrl + "/version.json";
         public static string FilesUrl => BaseUrl + "/files";
