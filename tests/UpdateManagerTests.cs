@@ -47,7 +47,7 @@ namespace LantaRex.Tests
         [Fact]
         public async Task CheckForUpdate_ReturnsServerManifestWhenVersionDiffers()
         {
-            Serve(new VersionManifest { Version = "1.2", Chunks = { Zip("files/a.zip", ("a.txt", "a")) } });
+            Serve(new VersionManifest { Version = "1.2", Chunks = { new ChunkInfo { Name = "a.zip" } } });
 
             var manifest = await _updater.CheckForUpdateAsync(Settings());
 
