@@ -46,6 +46,15 @@ namespace LantaRex
                 "runtime");
             Directory.CreateDirectory(runtimeDir);
 
+            // Copies left by earlier launches are deleted here; one that is still running is
+            // locked, so its delete fails and it stays.
+            var copyPattern = $"{Path.GetFileNameWithoutExtension(Config.PackagedUpdaterExe)}-*.exe";
+            foreach (var oldCopy in Directory.GetFiles(runtimeDir, copyPattern))
+            {
+                try { File.Delete(oldCopy); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            }
+
             var runtimePath = Path.Combine(
                 runtimeDir,
                 $"{Path.GetFileNameWithoutExtension(Config.PackagedUpdaterExe)}-{Guid.NewGuid():N}.exe");

@@ -69,7 +69,8 @@ namespace LantaRex
             if (_isAutoChecking || !_hasChosenFolder || _isUpdating) return;
             _isAutoChecking = true;
             try { await CheckAndUpdate(); }
-            finally { _isAutoChecking = false; }
+            // The startup auto-launch applies to the first check only, even if that check failed.
+            finally { _isAutoChecking = false; _autoLaunchAfterCheck = false; }
         }
 
         private async Task CheckAndUpdate()
