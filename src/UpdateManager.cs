@@ -346,8 +346,8 @@ namespace LantaRex
                 return false;
             }
 
-            var gameExe = Path.Combine(installDir, "TALRETECRoleplay.exe");
-            var updaterExe = Path.Combine(installDir, "VelroRio.exe");
+            var gameExe = Path.Combine(installDir, Config.GameLauncherExe);
+            var updaterExe = Path.Combine(installDir, Config.PackagedUpdaterExe);
             var citizenDir = Path.Combine(installDir, "citizen");
             var cacheDat = Path.Combine(citizenDir, "common", "data", "gta5_cache_y.dat");
             var settingsMeta = Path.Combine(citizenDir, "platform", "data", "control", "settings.meta");
